@@ -124,7 +124,8 @@ public sealed class SingBoxWireGuardProvider : IConnectionProvider
         };
         // "wg" is the endpoint tag, so Build returns either "wg" or "direct" as finalOut, and
         // needsProcess switches on process lookup in the route.
-        foreach (var r in SplitRules.Build(cfg, "wg", out var finalOut, out var needsProcess))
+        var splitRules = SplitRules.Build(cfg, "wg", out var finalOut, out var needsProcess);
+        foreach (var r in splitRules)
             rules.Add(r);
 
         var json = new JsonObject

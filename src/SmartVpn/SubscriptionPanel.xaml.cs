@@ -127,7 +127,7 @@ public partial class SubscriptionPanel : UserControl
 
         // A non-empty trimmed username plus any non-empty password counts as a saved login; the
         // password is not trimmed, so one made of spaces still qualifies.
-        if (username.Trim().Length > 0 && password.Length > 0)
+        if (!string.IsNullOrWhiteSpace(username) && !string.IsNullOrEmpty(password))
         {
             // فوراً با اطلاعات کش‌شده نمایش بده؛
             // وضعیت واقعی/حجم مصرفی پس از آن با پورتال هم‌گام می‌شود

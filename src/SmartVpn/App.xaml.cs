@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace SmartVpn;
+
+public partial class App : Application
+{
+}

@@ -33,10 +33,12 @@ IResult Unauthorized() => Error(401, "UNAUTHORIZED", "نشست معتبر نیس
 bool Ended(Account a) => a.Status is "expired" or "suspended" || a.ExpireAt <= DateTime.UtcNow
                          || (a.TrafficTotalMb > 0 && a.TrafficUsedMb >= a.TrafficTotalMb);
 
+string StatusOf(Account a) => a.Status == "suspended" ? "suspended" : Ended(a) ? "expired" : a.Status;
+
 object Service(Account a) => new
 {
     id = "svc-" + a.RadiusUsername, name = a.Package, packageName = a.Package, username = a.RadiusUsername,
-    status = a.Status == "suspended" ? "suspended" : Ended(a) ? "expired" : a.Status,
+    status = StatusOf(a),
     expireAt = a.ExpireAt, firstLoginAt = a.FirstLoginAt,
     totalTrafficBytes = a.TrafficTotalMb * Mb, usedTrafficBytes = a.TrafficUsedMb * Mb,
     canConnect = !Ended(a), fairUse = a.FairUse, extraVolume = a.ExtraVolume,
@@ -153,7 +155,7 @@ app.MapGet("/api/portal/dashboard", (HttpRequest req) =>
         {
             account = new
             {
-                username = a.RadiusUsername, status = a.Status == "suspended" ? "suspended" : Ended(a) ? "expired" : a.Status,
+                username = a.RadiusUsername, status = StatusOf(a),
                 expireAt = a.ExpireAt, firstLoginAt = a.FirstLoginAt,
                 remainingDays = a.ExpireAt is { } e ? Math.Max(0, (int)Math.Ceiling((e - DateTime.UtcNow).TotalDays)) : (int?)null,
             },

@@ -104,7 +104,7 @@ public static class SplitRules
 
     /// Parse the SplitBypassList into domain suffixes and IP/CIDR entries.
     /// Accepts bare domains, leading dots, wildcards (*.foo.com), URLs (scheme/
-    /// path/query stripped), plain IPs and IP/prefix notation.
+    /// port/path/query stripped), plain IPs and IP/prefix notation.
     public static (List<string> Domains, List<string> Cidr) Bypass(AppConfig cfg)
     {
         var doms = new List<string>();
@@ -121,6 +121,7 @@ public static class SplitRules
             }
             var s = Regex.Replace(l, "^[a-z]+://", "", RegexOptions.IgnoreCase);
             s = s.Split('/')[0].Split('?')[0].Trim().TrimStart('.').ToLowerInvariant();
+            s = Regex.Replace(s, @"^([^:]+):\d+$", "$1"); // "host:8080" → "host"; IPv6 keeps its colons
             if (s.StartsWith("*.")) s = s[2..];
             if (System.Net.IPAddress.TryParse(s, out var ip))
             {

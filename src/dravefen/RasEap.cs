@@ -58,6 +58,23 @@ public static class RasEap
         public uint dwAuthorId;
     }
 
+    /// <summary>
+    /// The error record EAP Host allocates when a conversion fails; only its reason and root
+    /// cause text are read.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    private struct EAP_ERROR
+    {
+        public uint dwWinError;
+        public EAP_METHOD_TYPE type;
+        public uint dwReasonCode;
+        public Guid rootCauseGuid;
+        public Guid repairGuid;
+        public Guid helpLinkGuid;
+        public string? pRootCauseString;
+        public string? pRepairString;
+    }
+
     [DllImport("eappcfg.dll", EntryPoint = "EapHostPeerConfigXml2Blob")]
     private static extern int EapHostPeerConfigXml2Blob(
         int dwFlags,
@@ -81,6 +98,9 @@ public static class RasEap
     [DllImport("eappcfg.dll", EntryPoint = "EapHostPeerFreeMemory")]
     private static extern void EapHostPeerFreeMemory(IntPtr pData);
 
+    [DllImport("eappcfg.dll", EntryPoint = "EapHostPeerFreeErrorMemory")]
+    private static extern void EapHostPeerFreeErrorMemory(IntPtr pEapError);
+
     [DllImport("rasapi32.dll", EntryPoint = "RasSetEapUserData", CharSet = CharSet.Unicode)]
     private static extern int RasSetEapUserData(
         IntPtr hToken,
@@ -91,7 +111,8 @@ public static class RasEap
 
     /// <summary>
     /// Returns null on success. Otherwise it returns the failing call's name and code as
-    /// "Name=code", or an exception's message.
+    /// "Name=code", followed by EAP Host's reason code and root cause when it gave an error record,
+    /// or an exception's message.
     /// </summary>
     public static string? SetCredentials(string entryName, string username, string password)
     {
@@ -100,6 +121,7 @@ public static class RasEap
         IntPtr credentialsNode = IntPtr.Zero;
         IntPtr config = IntPtr.Zero;
         IntPtr credentials = IntPtr.Zero;
+        IntPtr eapError = IntPtr.Zero;
 
         try
         {
@@ -112,17 +134,17 @@ public static class RasEap
             configNode = LoadXmlNode(ConfigXml);
             // The configuration blob and its size are kept because the credentials conversion
             // below consumes them.
-            int err = EapHostPeerConfigXml2Blob(0, configNode, out int configSize, out config, ref eap, out _);
+            int err = EapHostPeerConfigXml2Blob(0, configNode, out int configSize, out config, ref eap, out eapError);
             if (err != 0)
             {
-                return $"EapHostPeerConfigXml2Blob={err}";
+                return $"EapHostPeerConfigXml2Blob={err}" + EapErrorText(eapError);
             }
 
             credentialsNode = LoadXmlNode(CredentialsXml(username, password));
-            err = EapHostPeerCredentialsXml2Blob(0, credentialsNode, configSize, config, out int credentialsSize, out credentials, ref eap, out _);
+            err = EapHostPeerCredentialsXml2Blob(0, credentialsNode, configSize, config, out int credentialsSize, out credentials, ref eap, out eapError);
             if (err != 0)
             {
-                return $"EapHostPeerCredentialsXml2Blob={err}";
+                return $"EapHostPeerCredentialsXml2Blob={err}" + EapErrorText(eapError);
             }
 
             // The size passed here is the byte count EAP Host reported for the credentials blob.
@@ -147,6 +169,12 @@ public static class RasEap
                 EapHostPeerFreeMemory(credentials);
             }
 
+            // A failed conversion's error record has its own free function.
+            if (eapError != IntPtr.Zero)
+            {
+                EapHostPeerFreeErrorMemory(eapError);
+            }
+
             // These releases balance the reference each node pointer carries from its
             // QueryInterface call in LoadXmlNode.
             if (configNode != IntPtr.Zero)
@@ -159,6 +187,17 @@ public static class RasEap
                 Marshal.Release(credentialsNode);
             }
         }
+    }
+
+    private static string EapErrorText(IntPtr eapError)
+    {
+        if (eapError == IntPtr.Zero)
+        {
+            return "";
+        }
+
+        var error = Marshal.PtrToStructure<EAP_ERROR>(eapError);
+        return $" ({error.dwReasonCode}: {error.pRootCauseString})";
     }
 
     /// <summary>

@@ -175,7 +175,7 @@ public sealed class SingBoxWireGuardProvider : IConnectionProvider
 
         // Bypass is parsed again here only to count entries for the log line.
         var bypass = SplitRules.Bypass(cfg);
-        Log?.Invoke($"[wg/sing-box] {host}:{port} mtu {mtu}, split {mode}, bypass {bypass.Item1.Count + bypass.Item2.Count} site/IP(s)");
+        Log?.Invoke($"[wg/sing-box] {host}:{port} mtu {mtu}, split {mode}, bypass {bypass.Domains.Count + bypass.Cidr.Count} site/IP(s)");
         SingBoxStats.AddTo(json);
         return json.ToJsonString();
     }

@@ -12,10 +12,10 @@ using System.Text.RegularExpressions;
 namespace SmartVpn;
 
 /// Per-app / per-folder / per-domain split tunneling vocabulary.
-///   SplitList entries (case-insensitive, one per line):
+///   SplitTunnelList entries (case-insensitive, one per line):
 ///     chrome.exe            → match by process NAME
 ///     dir:C:\Steam          → match by process PATH prefix (folder tree)
-///   SplitMode:
+///   SplitTunnelMode:
 ///     off    — everything through the VPN (split off)
 ///     deny   — ONLY the listed apps bypass the VPN (use the connection directly) — safest
 ///     allow  — ONLY the listed apps go through the VPN (everything else direct) — `process_name` route
@@ -73,10 +73,10 @@ public static class SplitRules
         // Domain / IP bypass (works for EVERY provider).
         var bypass = Bypass(cfg);
         // Bypass rules are added before the mode check, so they apply in "off" mode too.
-        if (bypass.Item1.Count > 0)
-            rules.Add(new JsonObject { ["domain_suffix"] = Arr(bypass.Item1), ["outbound"] = "direct" });
-        if (bypass.Item2.Count > 0)
-            rules.Add(new JsonObject { ["ip_cidr"] = Arr(bypass.Item2), ["outbound"] = "direct" });
+        if (bypass.Domains.Count > 0)
+            rules.Add(new JsonObject { ["domain_suffix"] = Arr(bypass.Domains), ["outbound"] = "direct" });
+        if (bypass.Cidr.Count > 0)
+            rules.Add(new JsonObject { ["ip_cidr"] = Arr(bypass.Cidr), ["outbound"] = "direct" });
 
         finalOut = vpnOutbound;
         needsProcess = false;

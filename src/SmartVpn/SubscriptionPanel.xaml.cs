@@ -500,8 +500,8 @@ public partial class SubscriptionPanel : UserControl
         {
             SetStatusPill(Localization.T("فعال"), "SuccessBrush");
             // rem is the time left until the local expiry; both text formatters take it.
-            var expireUtc = d.Account.ExpireAt!.Value.ToLocalTime();
-            var rem = expireUtc - DateTime.Now;
+            var expireLocal = d.Account.ExpireAt!.Value.ToLocalTime();
+            var rem = expireLocal - DateTime.Now;
 
             RemainValue.Text = FormatRemainingFriendly(rem);
             ExpireValue.Text = FormatDate(d.Account.ExpireAt);
@@ -513,7 +513,7 @@ public partial class SubscriptionPanel : UserControl
             // stays full, and a zero or negative span also keeps 1 instead of dividing.
             if (d.Account.FirstLoginAt != null)
             {
-                var span = expireUtc - d.Account.FirstLoginAt.Value.ToLocalTime();
+                var span = expireLocal - d.Account.FirstLoginAt.Value.ToLocalTime();
                 if (span.TotalSeconds > 0)
                     frac = Math.Clamp(rem.TotalSeconds / span.TotalSeconds, 0d, 1d);
             }
@@ -560,15 +560,15 @@ public partial class SubscriptionPanel : UserControl
             if (fairUse.Throttled)
             {
                 // پس از مصرف حجم پایه: به‌جای قطع اتصال، سرعت کاهش یافته و پیام برای کاربر نمایش داده می‌شود
-                TrafficBar.Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#F59E0B")!);
+                TrafficBar.Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString(FairUseText.AmberHex)!);
                 RemainTrafficText.Text = Localization.T("سرعت کاهش یافته");
-                RemainTrafficText.Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#F59E0B")!);
+                RemainTrafficText.Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString(FairUseText.AmberHex)!);
                 FupNoteText.Text = FairUseText.ThrottledNote(fairUse);
                 FupNoteBox.Visibility = Visibility.Visible;
                 if (!timeExpired)
                 {
                     StatusValue.Text = Localization.T("سرعت کاهش یافته");
-                    var amber = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#F59E0B")!);
+                    var amber = new SolidColorBrush((Color)ColorConverter.ConvertFromString(FairUseText.AmberHex)!);
                     StatusValue.Foreground = amber;
                     StatusDot.Fill = amber;
                 }
@@ -646,7 +646,7 @@ public partial class SubscriptionPanel : UserControl
     {
         // Only shows a message in the account status line; no request is sent from here.
         AccountStatusText.Text = FairUseText.BuyMessage(_extraVolume);
-        AccountStatusText.Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#F59E0B")!);
+        AccountStatusText.Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString(FairUseText.AmberHex)!);
         AccountStatusText.Visibility = Visibility.Visible;
     }
 
@@ -891,7 +891,7 @@ public partial class SubscriptionPanel : UserControl
     {
         // Same day/hour split in the short form that gets cached: 2 days 5 hours becomes "2D-5H",
         // 7 hours "7H", and a past expiry the same label as StExpired, without Localization.T.
-        if (rem.TotalSeconds <= 0) return "منقضی ❌";
+        if (rem.TotalSeconds <= 0) return StExpired;
         int days = (int)rem.TotalDays;
         int hours = rem.Hours;
         if (days == 0 && hours == 0) return "< 1H";

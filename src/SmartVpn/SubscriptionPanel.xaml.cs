@@ -188,10 +188,10 @@ public partial class SubscriptionPanel : UserControl
     }
 
     /// <summary>Enter در فیلدهای ورود</summary>
-    private void Field_KeyDown(object sender, System.Windows.Input.KeyEventArgs e)
+    private void Field_KeyDown(object sender, KeyEventArgs e)
     {
         // Only Enter triggers login; any other key is left for the field to handle.
-        if (e.Key != System.Windows.Input.Key.Enter) return;
+        if (e.Key != Key.Enter) return;
         e.Handled = true;
         // Login_Click is async void, so this call returns as soon as the check reaches its first
         // await.
@@ -582,7 +582,7 @@ public partial class SubscriptionPanel : UserControl
                 TrafficBar.SetResourceReference(Border.BackgroundProperty,
                     f >= 0.8 ? "WarningBrush" : "SuccessBrush");
                 RemainTrafficText.Text = string.Format(Localization.T("{0} باقی‌مانده تا کاهش سرعت"), FairUseText.FormatBytes(FairUseText.Remaining(fairUse)));
-                RemainTrafficText.SetResourceReference(System.Windows.Controls.TextBlock.ForegroundProperty, "SubTextBrush");
+                RemainTrafficText.SetResourceReference(TextBlock.ForegroundProperty, "SubTextBrush");
                 savedTraffic = FairUseText.FormatBytes(FairUseText.Remaining(fairUse));
             }
             // خرید حجم اضافه فقط وقتی حجم اضافه تعریف شده باشد
@@ -609,7 +609,7 @@ public partial class SubscriptionPanel : UserControl
             string trafBrush = tf >= 0.9 ? "DangerBrush" : tf >= 0.8 ? "WarningBrush" : "SuccessBrush";
             TrafficBar.SetResourceReference(Border.BackgroundProperty, trafBrush);
             RemainTrafficText.Text = string.Format(Localization.T("{0} GB باقی‌مانده"), remainGb.ToString("0.0", inv));
-            RemainTrafficText.SetResourceReference(System.Windows.Controls.TextBlock.ForegroundProperty,
+            RemainTrafficText.SetResourceReference(TextBlock.ForegroundProperty,
                 tf >= 0.9 ? "DangerBrush" : "SubTextBrush");
         }
         else
@@ -618,7 +618,7 @@ public partial class SubscriptionPanel : UserControl
             TrafficSummaryText.Text = Localization.T("نامحدود");
             TrafficBarHost.Visibility = Visibility.Collapsed;
             RemainTrafficText.Text = string.Format(Localization.T("{0} GB مصرف شده"), usedGb.ToString("0.0", inv));
-            RemainTrafficText.SetResourceReference(System.Windows.Controls.TextBlock.ForegroundProperty, "SubTextBrush");
+            RemainTrafficText.SetResourceReference(TextBlock.ForegroundProperty, "SubTextBrush");
         }
 
         // کش برای نمایش سریع در باز شدن بعدی
@@ -778,7 +778,7 @@ public partial class SubscriptionPanel : UserControl
             // The token cancels after 20 seconds; any exception other than CustomerAppException,
             // e.g. from cancellation or the network, goes to the last catch and leaves the offer
             // claimable.
-            using var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(20));
+            using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(20));
             await _emergencyClient.ClaimEmergencyAsync(_emergencyServiceId, cts.Token);
         }
         catch (CustomerAppException ex) when (ex.ErrorCode == "EMERGENCY_ALREADY_CLAIMED")
@@ -824,7 +824,7 @@ public partial class SubscriptionPanel : UserControl
     private void ShowAccountStatus(string text, string brushKey)
     {
         AccountStatusText.Text = text;
-        AccountStatusText.SetResourceReference(System.Windows.Controls.TextBlock.ForegroundProperty, brushKey);
+        AccountStatusText.SetResourceReference(TextBlock.ForegroundProperty, brushKey);
         AccountStatusText.Visibility = Visibility.Visible;
     }
 
@@ -837,7 +837,7 @@ public partial class SubscriptionPanel : UserControl
         // Text and dot share one resource key, and SetResourceReference makes both follow that
         // theme resource when it changes.
         StatusValue.Text = text;
-        StatusValue.SetResourceReference(System.Windows.Controls.TextBlock.ForegroundProperty, brushKey);
+        StatusValue.SetResourceReference(TextBlock.ForegroundProperty, brushKey);
         StatusDot.SetResourceReference(System.Windows.Shapes.Shape.FillProperty, brushKey);
     }
 
@@ -916,7 +916,7 @@ public partial class SubscriptionPanel : UserControl
         // The target is chosen at call time: after a cached open the account view is active, so
         // network errors appear there and not on the login form.
         host.Text = msg;
-        host.SetResourceReference(System.Windows.Controls.TextBlock.ForegroundProperty, "DangerBrush");
+        host.SetResourceReference(TextBlock.ForegroundProperty, "DangerBrush");
         host.Visibility = Visibility.Visible;
     }
 
